@@ -918,10 +918,10 @@ internal static class Updater
     /// </summary>
     private static void RemoveEmptyParents(string root, string file)
     {
-        string rootFull = Path.GetFullPath(root).TrimEnd('\\');
+        string rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
         string directory = Path.GetDirectoryName(file);
         while (directory != null && directory.Length > rootFull.Length
-            && directory.StartsWith(rootFull + "\\", StringComparison.OrdinalIgnoreCase))
+            && directory.StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
         {
             try
             {
@@ -975,9 +975,9 @@ internal static class Updater
             {
                 case "2BYTEASR-UPDATE-PLAN": break;
                 // Trailing separators are trimmed, so later prefix checks can append exactly one
-                // "\\".
-                case "install_root": plan.InstallRoot = Path.GetFullPath(value).TrimEnd('\\'); break;
-                case "staging_root": plan.StagingRoot = Path.GetFullPath(value).TrimEnd('\\'); break;
+                // Path.DirectorySeparatorChar.
+                case "install_root": plan.InstallRoot = Path.GetFullPath(value).TrimEnd(Path.DirectorySeparatorChar); break;
+                case "staging_root": plan.StagingRoot = Path.GetFullPath(value).TrimEnd(Path.DirectorySeparatorChar); break;
                 case "from_version": plan.FromVersion = value; break;
                 case "to_version": plan.ToVersion = value; break;
                 case "wait_pid": plan.WaitPid = int.Parse(value); break;
@@ -1015,7 +1015,7 @@ internal static class Updater
         }
         // A staging folder inside the install root could be matched by ProcessesInside or changed
         // by the update itself.
-        if (plan.StagingRoot.StartsWith(plan.InstallRoot + "\\", StringComparison.OrdinalIgnoreCase))
+        if (plan.StagingRoot.StartsWith(plan.InstallRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
         {
             throw new UpdateFailure("staging folder must be outside the install folder");
         }
@@ -1088,9 +1088,9 @@ internal static class Updater
     private static string Target(string root, string rel)
     {
         CheckRelative(rel);
-        string rootFull = Path.GetFullPath(root).TrimEnd('\\');
+        string rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
         string target = Path.GetFullPath(Path.Combine(rootFull, rel.Replace('/', Path.DirectorySeparatorChar)));
-        if (!target.StartsWith(rootFull + "\\", StringComparison.OrdinalIgnoreCase))
+        if (!target.StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
         {
             throw new UpdateFailure("path escapes install root: " + rel);
         }
@@ -1110,7 +1110,7 @@ internal static class Updater
     private static List<string> ProcessesInside(string root)
     {
         List<string> names = new List<string>();
-        string rootFull = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+        string rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         int self = Process.GetCurrentProcess().Id;
         foreach (Process process in Process.GetProcesses())
         {
