@@ -156,6 +156,8 @@ internal static class Updater
         Thread worker = null;
         if (!quiet)
         {
+            // The marquee bar moves only with visual styles on.
+            Application.EnableVisualStyles();
             window = new ProgressWindow("正在更新兔白字幕 " + plan.ToVersion + "，请稍候…");
             // Dialogs from Notify are shown from this worker thread, which is why it is made STA.
             worker = new Thread(delegate()
