@@ -330,6 +330,7 @@ internal static class Updater
         DateTime deadline = DateTime.UtcNow.AddSeconds(Math.Max(5, plan.ConfirmSeconds));
         while (DateTime.UtcNow < deadline)
         {
+            bool exited = started != null && started.HasExited;
             if (File.Exists(confirmPath))
             {
                 // Confirmation is just the file existing. Its contents are not read.
@@ -339,7 +340,7 @@ internal static class Updater
                 Log("new version confirmed its start");
                 return 0;
             }
-            if (started != null && started.HasExited)
+            if (exited)
             {
                 // -1 if the exit code cannot be read.
                 int code = SafeExitCode(started);
@@ -359,8 +360,8 @@ internal static class Updater
                 }
                 return restored ? 2 : 3;
             }
-            // Polls four times a second. The confirm file is checked before the exit state, so a
-            // program that confirms and then exits counts as confirmed.
+            // Polls four times a second. The exit state is read before the confirm file is checked,
+            // so a program that confirms and then exits counts as confirmed.
             Thread.Sleep(250);
         }
 
