@@ -10,6 +10,7 @@ using System.Drawing;
 internal sealed class ProgressWindow : Form
 {
     internal int ExitCode;
+    private volatile bool closeRequested;
 
     internal ProgressWindow(string text)
     {
@@ -30,6 +31,7 @@ internal sealed class ProgressWindow : Form
         bar.Style = ProgressBarStyle.Marquee;
         bar.SetBounds(20, 64, 380, 18);
         this.Controls.Add(bar);
+        this.Load += delegate { if (closeRequested) this.Close(); };
     }
 
     internal void CloseSafe()
@@ -37,11 +39,11 @@ internal sealed class ProgressWindow : Form
         try
         {
             // Without a handle, BeginInvoke would throw, so a close requested before display is
-            // deferred until Load fires.
+            // carried out by Load. The request is recorded before the handle is checked, so a
+            // handle created in between still sees it in Load.
+            closeRequested = true;
             if (this.IsHandleCreated)
                 this.BeginInvoke(new MethodInvoker(delegate { this.Close(); }));
-            else
-                this.Load += delegate { this.Close(); };
         }
         catch {}
     }
