@@ -784,11 +784,19 @@ internal static class Updater
             {
                 continue;
             }
-            // A file changed since the old manifest is left in place.
-            if (new FileInfo(target).Length != Convert.ToInt64(entry.Value[0])
-                || !Sha256Equals(target, entry.Value[1]))
+            // A file changed since the old manifest, or one that can't be read, is left in place.
+            try
             {
-                Log("prune: kept changed file " + entry.Key);
+                if (new FileInfo(target).Length != Convert.ToInt64(entry.Value[0])
+                    || !Sha256Equals(target, entry.Value[1]))
+                {
+                    Log("prune: kept changed file " + entry.Key);
+                    continue;
+                }
+            }
+            catch (Exception ex)
+            {
+                Log("prune: kept unreadable file " + entry.Key + ": " + ex.Message);
                 continue;
             }
             try
