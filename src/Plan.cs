@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 
 internal sealed class UpdateFailure : Exception {
     internal UpdateFailure(string message) : base(message) {}

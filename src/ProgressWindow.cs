@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Drawing;
 
