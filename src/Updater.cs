@@ -1113,7 +1113,7 @@ internal static class Updater
 
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool QueryFullProcessImageName(IntPtr process, int flags,
-        System.Text.StringBuilder name, ref int size);
+        StringBuilder name, ref int size);
 
     [DllImport("kernel32.dll")]
     private static extern bool CloseHandle(IntPtr handle);
@@ -1138,7 +1138,7 @@ internal static class Updater
             }
             try
             {
-                System.Text.StringBuilder path = new System.Text.StringBuilder(1024);
+                StringBuilder path = new StringBuilder(1024);
                 int size = path.Capacity;
                 if (QueryFullProcessImageName(handle, 0, path, ref size)
                     && path.ToString().StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
